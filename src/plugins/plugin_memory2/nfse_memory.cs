@@ -6,7 +6,6 @@ namespace nfse_memory
     /// <summary>
     /// Lote de RPS no formato do web service Memory / NFSe Brasil (nfse_memory.xsd).
     /// </summary>
-    [XmlRoot(Namespace = "", IsNullable = false)]
     public class EnviarLoteRpsEnvio
     {
         public EnviarLoteRpsEnvioLoteRps LoteRps;
@@ -19,7 +18,7 @@ namespace nfse_memory
         public string InscricaoMunicipal;
         public string QuantidadeRps;
 
-        [XmlArrayItem("Rps", IsNullable = false)]
+        [XmlArrayItem("Rps")]
         public EnviarLoteRpsEnvioLoteRpsRps[] ListaRps;
 
         [XmlAttribute]
