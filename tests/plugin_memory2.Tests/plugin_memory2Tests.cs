@@ -14,7 +14,7 @@ using Xunit;
 namespace plugins.Tests
 {
     /// <summary>
-    /// A plugin chamada como o integrador a chama (IPluginSolucao), sob a cultura pt-BR, com os envelopes
+    /// A plugin chamada como o integrador a chama (IPluginSolucao), sob a cultura pt-BR (o envio também em en-US), com os envelopes
     /// de exemplo/ e o stand-in do web service NFSe Brasil numa porta livre de localhost.
     /// </summary>
     public class plugin_memory2Tests
@@ -77,10 +77,12 @@ namespace plugins.Tests
         }
 
         [Theory]
-        [InlineData(0, "3120904", "1", "2", "mg", "MG")]
-        [InlineData(3106200, "3106200", "2", "1", "XX", "AC")]
-        public void EnviarLote_converte_e_responde_o_protocolo(int municipioComplemento, string codMunicipio, string natureza1, string natureza2, string uf, string ufConvertida)
+        [InlineData(0, "3120904", "1", "2", "mg", "MG", "pt-BR")]
+        [InlineData(3106200, "3106200", "2", "1", "XX", "AC", "pt-BR")]
+        [InlineData(0, "3120904", "1", "2", "mg", "MG", "en-US")]
+        public void EnviarLote_converte_e_responde_o_protocolo(int municipioComplemento, string codMunicipio, string natureza1, string natureza2, string uf, string ufConvertida, string cultura)
         {
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(cultura);
             BeltaroEnviarLoteRpsEnvio envio = Le<BeltaroEnviarLoteRpsEnvio>("enviar.xml");
             envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio = municipioComplemento;
             envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador.Endereco.Uf = uf;

@@ -116,7 +116,7 @@ namespace plugins
                 XmlNodeList nodeProtocolo = xmlCarregaArquivo.GetElementsByTagName("protocolo", "*");
                 XmlNodeList nodeErros = xmlCarregaArquivo.GetElementsByTagName("erros", "*");
 
-                string DataAtual = FormatDateTime(DateTime.Now.ToString(), "dd/MM/yyyy HH:mm:ss");
+                string DataAtual = FormatDateTime(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture), "dd/MM/yyyy HH:mm:ss");
                 string numeroLote = envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote;
 
                 if (nodeErros.Count > 0 && nodeErros[0].HasChildNodes)
@@ -667,22 +667,22 @@ namespace plugins
                 var origValores = OrigTcServico.Valores;
 
 
-                ValoresServico.ValorServicos = decimal.Parse((origValores.ValorServicos).ToString("########0.00").Replace(".", ","));
-                ValoresServico.ValorDeducoes = decimal.Parse((origValores.ValorDeducoes).ToString("########0.00").Replace(".", ","));
-                ValoresServico.ValorPis = decimal.Parse((origValores.ValorPis).ToString("########0.00").Replace(".", ","));
-                ValoresServico.ValorCofins = decimal.Parse((origValores.ValorCofins).ToString("########0.00").Replace(".", ","));
-                ValoresServico.ValorInss = decimal.Parse((origValores.ValorInss).ToString("########0.00").Replace(".", ","));
-                ValoresServico.ValorIr = decimal.Parse((origValores.ValorIr).ToString("########0.00").Replace(".", ","));
-                ValoresServico.ValorCsll = decimal.Parse((origValores.ValorCsll).ToString("########0.00").Replace(".", ","));
+                ValoresServico.ValorServicos = decimal.Parse((origValores.ValorServicos).ToString("########0.00").Replace(".", ","), CultureInfo.GetCultureInfo("pt-BR"));
+                ValoresServico.ValorDeducoes = decimal.Parse((origValores.ValorDeducoes).ToString("########0.00").Replace(".", ","), CultureInfo.GetCultureInfo("pt-BR"));
+                ValoresServico.ValorPis = decimal.Parse((origValores.ValorPis).ToString("########0.00").Replace(".", ","), CultureInfo.GetCultureInfo("pt-BR"));
+                ValoresServico.ValorCofins = decimal.Parse((origValores.ValorCofins).ToString("########0.00").Replace(".", ","), CultureInfo.GetCultureInfo("pt-BR"));
+                ValoresServico.ValorInss = decimal.Parse((origValores.ValorInss).ToString("########0.00").Replace(".", ","), CultureInfo.GetCultureInfo("pt-BR"));
+                ValoresServico.ValorIr = decimal.Parse((origValores.ValorIr).ToString("########0.00").Replace(".", ","), CultureInfo.GetCultureInfo("pt-BR"));
+                ValoresServico.ValorCsll = decimal.Parse((origValores.ValorCsll).ToString("########0.00").Replace(".", ","), CultureInfo.GetCultureInfo("pt-BR"));
                 if (OrigTcServico.IssRetido == 1)
                     ServicoInfRps.Valores.IssRetido = nfse_memory.EnviarLoteRpsEnvioLoteRpsRpsInfRpsServicoValoresIssRetido.Item1;
                 else
                     ServicoInfRps.Valores.IssRetido = nfse_memory.EnviarLoteRpsEnvioLoteRpsRpsInfRpsServicoValoresIssRetido.Item2;
-                ValoresServico.ValorIss = decimal.Parse((origValores.ValorIss).ToString("########0.00").Replace(".", ","));
-                ValoresServico.OutrasRetencoes = decimal.Parse((origValores.OutrasRetencoes).ToString("########0.00").Replace(".", ","));
-                ValoresServico.Aliquota = decimal.Parse((origValores.Aliquota).ToString("#0.00").Replace(".", ","));
-                ValoresServico.DescontoCondicionado = decimal.Parse((origValores.DescontoCondicionado).ToString("########0.00").Replace(".", ","));
-                ValoresServico.DescontoIncondicionado = decimal.Parse((origValores.DescontoIncondicionado).ToString("########0.00").Replace(".", ","));
+                ValoresServico.ValorIss = decimal.Parse((origValores.ValorIss).ToString("########0.00").Replace(".", ","), CultureInfo.GetCultureInfo("pt-BR"));
+                ValoresServico.OutrasRetencoes = decimal.Parse((origValores.OutrasRetencoes).ToString("########0.00").Replace(".", ","), CultureInfo.GetCultureInfo("pt-BR"));
+                ValoresServico.Aliquota = decimal.Parse((origValores.Aliquota).ToString("#0.00").Replace(".", ","), CultureInfo.GetCultureInfo("pt-BR"));
+                ValoresServico.DescontoCondicionado = decimal.Parse((origValores.DescontoCondicionado).ToString("########0.00").Replace(".", ","), CultureInfo.GetCultureInfo("pt-BR"));
+                ValoresServico.DescontoIncondicionado = decimal.Parse((origValores.DescontoIncondicionado).ToString("########0.00").Replace(".", ","), CultureInfo.GetCultureInfo("pt-BR"));
 
 
                 ServicoInfRps.CodigoCnae = OrigTcServico.CodigoCnae.ToString();
