@@ -635,13 +635,13 @@ namespace plugins
                 EnviarLoteRpsEnvioLoteRpsRpsInfRps RpsInfRps = dest.LoteRps.ListaRps[icount].InfRps;
 
                 nfsetipos.tcInfRps OrigTcRps = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[icount].InfDeclaracaoPrestacaoServico.Rps;
-                nfsetipos.tcInfDeclaracaoPrestacaoServico origDecNen = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[icount].InfDeclaracaoPrestacaoServico;
+                nfsetipos.tcInfDeclaracaoPrestacaoServico origDeclaracao = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[icount].InfDeclaracaoPrestacaoServico;
 
                 RpsInfRps.Servico = new EnviarLoteRpsEnvioLoteRpsRpsInfRpsServico();
                 EnviarLoteRpsEnvioLoteRpsRpsInfRpsServico ServicoInfRps = RpsInfRps.Servico;
 
 
-                nfsetipos.tcDadosServico OrigTcServico = origDecNen.Servico;
+                nfsetipos.tcDadosServico OrigTcServico = origDeclaracao.Servico;
 
                 RpsInfRps.Id = Int32.Parse(OrigTcRps.Id);
                 RpsInfRps.IdentificacaoRps = new EnviarLoteRpsEnvioLoteRpsRpsInfRpsIdentificacaoRps();
@@ -650,7 +650,7 @@ namespace plugins
                 RpsInfRps.IdentificacaoRps.Tipo = OrigTcRps.IdentificacaoRps.Tipo.ToString();
                 RpsInfRps.DataEmissao = OrigTcRps.DataEmissao;
 
-                if (origDecNen.Servico.CodigoMunicipio == dest.LoteRps.codMunicipio)
+                if (origDeclaracao.Servico.CodigoMunicipio == dest.LoteRps.codMunicipio)
                     RpsInfRps.NaturezaOperacao = EnviarLoteRpsEnvioLoteRpsRpsInfRpsNaturezaOperacao.Item1;
                 else
                     RpsInfRps.NaturezaOperacao = EnviarLoteRpsEnvioLoteRpsRpsInfRpsNaturezaOperacao.Item2;
@@ -692,16 +692,16 @@ namespace plugins
 
 
                 RpsInfRps.Prestador = new EnviarLoteRpsEnvioLoteRpsRpsInfRpsPrestador();
-                RpsInfRps.Prestador.Cnpj = origDecNen.Prestador.CpfCnpj.Item;
-                RpsInfRps.Prestador.InscricaoMunicipal = origDecNen.Prestador.InscricaoMunicipal;
+                RpsInfRps.Prestador.Cnpj = origDeclaracao.Prestador.CpfCnpj.Item;
+                RpsInfRps.Prestador.InscricaoMunicipal = origDeclaracao.Prestador.InscricaoMunicipal;
 
 
                 RpsInfRps.Tomador = new EnviarLoteRpsEnvioLoteRpsRpsInfRpsTomador();
 
                 EnviarLoteRpsEnvioLoteRpsRpsInfRpsTomador destTomador = RpsInfRps.Tomador;
-                nfsetipos.tcDadosTomador OrigTomador = origDecNen.Tomador;
+                nfsetipos.tcDadosTomador OrigTomador = origDeclaracao.Tomador;
 
-                if (origDecNen.Tomador != null)
+                if (origDeclaracao.Tomador != null)
                 {
                     destTomador.IdentificacaoTomador = new EnviarLoteRpsEnvioLoteRpsRpsInfRpsTomadorIdentificacaoTomador();
 
@@ -715,7 +715,7 @@ namespace plugins
                     destTomador.RazaoSocial = OrigTomador.RazaoSocial;
                 }
 
-                if (origDecNen.Tomador != null && origDecNen.Tomador.Endereco != null)
+                if (origDeclaracao.Tomador != null && origDeclaracao.Tomador.Endereco != null)
                 {
                     destTomador.Endereco = new EnviarLoteRpsEnvioLoteRpsRpsInfRpsTomadorEndereco();
                     destTomador.Endereco.Endereco = OrigTomador.Endereco.Endereco;
@@ -736,13 +736,13 @@ namespace plugins
                     destTomador.Endereco.Cep = OrigTomador.Endereco.Cep;
                 }
 
-                if (origDecNen.Tomador != null && origDecNen.Tomador.Contato != null)
+                if (origDeclaracao.Tomador != null && origDeclaracao.Tomador.Contato != null)
                 {
                     destTomador.Email = OrigTomador.Contato.Email;
                     destTomador.Telefone = OrigTomador.Contato.Telefone;
                 }
 
-                if (origDecNen.Tomador != null)
+                if (origDeclaracao.Tomador != null)
                 {
                     if (String.IsNullOrEmpty(destTomador.Telefone))
                         destTomador.Telefone = " ";
